@@ -25,6 +25,34 @@ internal static class Buildings
     private static readonly List<(BuildingPreset b, BuildingPreset.Density densityMin, BuildingPreset.Density densityMax,
         BuildingPreset.LandValue valueMin, BuildingPreset.LandValue valueMax)> looseLimits = new();
 
+    // Raises the buildings every new city must have (RequiredInEveryCity, and a hotel with
+    // AlwaysHotel) and, in a small city, lowers the SmallCityLimits types to their counts.
+    internal static void Arm()
+    {
+        var presets = HighlanderSingleton<CityBuildings>.Instance?.buildingPresets;
+        if (presets == null || presets.Count == 0) return;
+        Plugin.L.LogInfo("Building types in the game: " + string.Join(", ", presets.Select(b => b.name).OrderBy(n => n)));
+        // A name with no usable count wants one.
+        var wanted = Forcing.Counts(Plugin.RequiredBuildings.Value).ToDictionary(kv => kv.Key, kv => Math.Max(1, kv.Value));
+        if (Plugin.AlwaysHotel.Value && !wanted.ContainsKey("Hotel")) wanted["Hotel"] = 1;
+        var limits = Forcing.Counts(Plugin.OptionalInSmallCities.Value);
+        int tiles = CitySize.Tiles();
+        bool small = tiles > 0 && tiles <= Plugin.SmallCityTiles.Value;
+        if (small)
+            foreach (var b in presets)
+            {
+                if (!limits.TryGetValue(b.name, out int max)) continue;
+                changed.Add((b, b.minimum, b.featureImportance, b.hardLimit));
+                if (b.hardLimit > max) b.hardLimit = max;
+                if (b.minimum > max) b.minimum = max;
+            }
+        int top = presets.Max(b => b.featureImportance);
+        var optional = new HashSet<string>(limits.Keys);
+        // After the limits, so that AlwaysHotel wins over Hotel:0.
+        foreach (var b in presets)
+            Change(b, wanted, optional, small, top);
+    }
+
     /// <summary>
     /// Does nothing for a building not in wanted; calling it twice for one building records its
     /// settings twice, and Restore puts back the first record last.
@@ -72,9 +100,11 @@ internal static class Buildings
         foreach (var l in looseDistricts)
             try { l.b.allowedInAllDistricts = l.allDistricts; } catch { }
         looseDistricts.Clear();
-        foreach (var c in changed)
+        // Last to first, so a building recorded twice gets its first record back last.
+        for (int i = changed.Count - 1; i >= 0; i--)
             try
             {
+                var c = changed[i];
                 c.b.minimum = c.minimum;
                 c.b.featureImportance = c.importance;
                 c.b.hardLimit = c.hardLimit;

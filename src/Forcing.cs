@@ -36,14 +36,7 @@ namespace SoDEssentialShops {
             // Clears state left by an earlier generation that never reached its quota, so
             // originals are never saved twice.
             Disarm("a new city starts generating");
-            var types = new Dictionary<string, int>();
-            foreach (var item in (Plugin.Shops.Value ?? "").Split(',')) {
-                var kv = item.Split(':');
-                var name = kv[0].Trim();
-                if (name.Length == 0) continue;
-                // A later duplicate name overwrites the earlier entry.
-                types[name] = kv.Length > 1 && int.TryParse(kv[1], out var c) ? c : 0;
-            }
+            var types = Counts(Plugin.Shops.Value);
             var all = Toolbox.Instance?.allAddressPresets;
             // Returns before Buildings.Arm, so with no shop types nothing else is changed for this
             // city.
@@ -79,6 +72,19 @@ namespace SoDEssentialShops {
             Plugin.L.LogInfo($"New city: making sure it gets " +
                 string.Join(", ", armed.Values.Select(x => $"{x.Quota} {x.Preset.name}")) +
                 $" ({armed.Count} of {types.Count} shop types found)");
+        }
+
+        // Name:count entries, comma separated; a count that is missing or does not parse is 0.
+        internal static Dictionary<string, int> Counts(string? list) {
+            var types = new Dictionary<string, int>();
+            foreach (var item in (list ?? "").Split(',')) {
+                var kv = item.Split(':');
+                var name = kv[0].Trim();
+                if (name.Length == 0) continue;
+                // A later duplicate name overwrites the earlier entry.
+                types[name] = kv.Length > 1 && int.TryParse(kv[1], out var c) ? c : 0;
+            }
+            return types;
         }
 
         internal static bool IsBlackMarket(string n) =>
