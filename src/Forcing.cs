@@ -98,10 +98,12 @@ namespace SoDEssentialShops {
                 var p = all[i];
                 if (p == null || p.company == null || !IsBlackMarket(p.name)) continue;
                 if (capped.ContainsKey(p.name)) continue;
-                capped[p.name] = (p, p.maxInstances);
+                // A listed type's original limit is the one Arm saved before raising it.
+                armed.TryGetValue(p.name, out var a);
+                capped[p.name] = (p, a?.MaxInstances ?? p.maxInstances);
                 p.maxInstances = max;
                 // Keeps a listed type from waiting forever for a count the cap forbids.
-                if (armed.TryGetValue(p.name, out var a) && a.Quota > max) a.Quota = max;
+                if (a != null && a.Quota > max) a.Quota = max;
             }
             Plugin.L.LogInfo($"At most {max} of each black market type: {string.Join(", ", capped.Keys)}");
         }

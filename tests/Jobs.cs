@@ -77,7 +77,7 @@ public class Jobs {
 
     [Fact]
     public void J3_EveryBlackMarketTypeIsCappedAndTheCapsArePutBack() {
-        Load("[General]\nShopTypes = BlackmarketTrader:3\nMaxBlackMarketsOfEachType = 1\n");
+        Load("[General]\nShopTypes = BlackmarketTrader:5\nMaxBlackMarketsOfEachType = 1\n");
         Generate(7, 6);
         Assert.Contains("making sure it gets 1 BlackmarketTrader", log.ToString());
         foreach (var name in new[] { "BlackmarketTrader", "BlackmarketSyncClinic", "WeaponsDealer" }) {
