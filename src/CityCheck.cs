@@ -28,8 +28,7 @@ public class CityCheck : MonoBehaviour
         var cc = CityConstructor.Instance;
         if (cc == null || string.IsNullOrWhiteSpace(Plugin.SmallCityMustHave.Value)) return;
         if (cc.IsUsingCityEditor()) { Plugin.L.LogInfo("City check: city editor in use, no check"); return; }
-        var tiles = 0;
-        tiles = CitySize.Tiles();
+        var tiles = CitySize.Tiles();
         // Zero or less means the size could not be read; such a city is skipped like a large one.
         if (tiles <= 0 || tiles > Plugin.SmallCityTiles.Value) return;
 
@@ -48,7 +47,7 @@ public class CityCheck : MonoBehaviour
     {
         try
         {
-            BuildingPreset eden = null;
+            BuildingPreset? eden = null;
             var presets = HighlanderSingleton<CityBuildings>.Instance.buildingPresets;
             for (int i = 0; i < presets.Count; i++)
                 if (presets[i]?.name == "EdenTower") { eden = presets[i]; break; }
@@ -57,7 +56,7 @@ public class CityCheck : MonoBehaviour
             // Names are tried in listed order; the first with any building in the city is the one
             // removed.
             var wanted = Plugin.SwapOut.Value.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).ToList();
-            NewBuilding victim = null;
+            NewBuilding? victim = null;
             foreach (var name in wanted)
             {
                 for (int i = 0; i < dir.Count && victim == null; i++)
@@ -96,7 +95,7 @@ public class CityCheck : MonoBehaviour
             // The build has laid its buildings and is paused.
             bool paused = cc.useCityConstructionHold && cc.loadState == CityConstructor.LoadState.CityBuilding && cc.stateComplete;
             // Past the pause already: check the city anyway.
-            bool past = (int)cc.loadState > (int)CityConstructor.LoadState.CityBuilding;
+            bool past = cc.loadState > CityConstructor.LoadState.CityBuilding;
             // Waits up to 600 seconds of unscaled time, so a hold that never comes still gets
             // checked and released.
             if (!paused && !past && Time.unscaledTime - since < 600f) return;
@@ -123,7 +122,7 @@ public class CityCheck : MonoBehaviour
 
             // Only swaps while paused; once past the pause the city is only logged.
             if (paused && missing.Contains("EdenTower") && Plugin.SwapIn.Value)
-                SwapInEden(dir);
+                SwapInEden(dir!);
 
             // Cleared before the hold is released, so the check runs only once per city.
             pending = false;
