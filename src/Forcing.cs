@@ -12,7 +12,7 @@ namespace SoDEssentialShops {
         /// </summary>
         sealed class Armed {
             public AddressPreset Preset = null!;
-            public int Quota, Count, Pause = 0;
+            public int Quota, Count, Pause;
             // What the preset looked like before the mod changed it.
             public bool Important, ForcePick, HardSize, Waiting;
             public float MinLand, MaxLand;
@@ -69,7 +69,7 @@ namespace SoDEssentialShops {
             }
             // Runs after arming so a listed black market quota above the cap is cut down to it.
             CapBlackMarkets(all);
-            Plugin.L.LogInfo($"New city: making sure it gets " +
+            Plugin.L.LogInfo("New city: making sure it gets " +
                 string.Join(", ", armed.Values.Select(x => $"{x.Quota} {x.Preset.name}")) +
                 $" ({armed.Count} of {types.Count} shop types found)");
         }
